@@ -39,17 +39,28 @@ public static class Stubs
 }
 
 /// <summary>
-/// The AuthServer stand-in on a free port, with the account tester:secret and launcher 1.1.0. The
-/// launcher-config.json beside the tests is pointed at it, as CrashReportService reads that file.
+/// The AuthServer stand-in on a free port, with the account tester:secret, launcher 1.1.0 and the
+/// GameClient stand-in's folder as the game's files. The launcher-config.json beside the tests is
+/// pointed at it, as CrashReportService reads that file.
 /// </summary>
 public sealed class AuthServerStub : IDisposable
 {
     public string Url { get; } = "http://localhost:" + Stubs.FreePort();
     public string ReportFile { get; } = Path.Combine(Path.GetTempPath(), $"dalvavia-reports-{Guid.NewGuid():N}.txt");
-    public string PatchDir { get; } = Directory.CreateTempSubdirectory("dalvavia-patch").FullName;
-    private readonly Process _process;
+    public string PatchDir { get; } = Stubs.OutputDir("GameClient");
+    private Process _process = null!;
 
-    public AuthServerStub()
+    public AuthServerStub() => Start();
+
+    /// <summary>A restart forgets every token the stand-in handed out.</summary>
+    public void Restart()
+    {
+        Dispose();
+        _process.WaitForExit();
+        Start();
+    }
+
+    private void Start()
     {
         var start = new ProcessStartInfo("dotnet");
         foreach (var arg in new[] { Path.Combine(Stubs.OutputDir("AuthServer"), "AuthServer.dll"),
