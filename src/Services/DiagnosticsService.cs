@@ -48,7 +48,7 @@ public class DiagnosticsService
     }
 
     /// <summary>GET on /status of the supplied auth base URL.</summary>
-    private async Task<DiagnosticCheckResult> CheckAuthServerAsync()
+    public async Task<DiagnosticCheckResult> CheckAuthServerAsync()
     {
         string label = $"Auth server ({HostOf(_authBaseUrl)})";
         try
