@@ -1,11 +1,10 @@
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 using DalvaVia.Services;
 using DalvaVia.ViewModels;
 
 namespace DalvaVia.Views;
 
-public class DiagnosticsWindow : Window
+public partial class DiagnosticsWindow : Window
 {
     public DiagnosticsWindow(DiagnosticsService service, string errorReportPath, string launcherVersion)
     {
@@ -20,11 +19,5 @@ public class DiagnosticsWindow : Window
     public DiagnosticsWindow() : this(
         new DiagnosticsService("https://localhost:5001", "localhost", 7777, ".", null), "", "design")
     {
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
     }
 }
