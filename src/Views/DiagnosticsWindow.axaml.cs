@@ -17,7 +17,7 @@ public partial class DiagnosticsWindow : Window
     /// an empty error report path.
     /// </summary>
     public DiagnosticsWindow() : this(
-        new DiagnosticsService("https://localhost:5001", "localhost", 7777, ".", null), "", "design")
+        new DiagnosticsService("https://localhost:5001", "localhost", 7777, ".", ""), "", "design")
     {
     }
 }
