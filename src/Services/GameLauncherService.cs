@@ -105,20 +105,17 @@ namespace DalvaVia.Services
         /// </summary>
         public static string? DetectGameClientPath()
         {
-            var searchDirs = new[]
-            {
-                AppDomain.CurrentDomain.BaseDirectory
-            };
+            var appDir = AppDomain.CurrentDomain.BaseDirectory;
 
             // App dir, then up 1, 2, 3 levels
             var candidates = new[]
             {
-                Path.Combine(searchDirs[0], "GameClient", "Gallelix.exe"),         // subfolder of the app dir
-                Path.Combine(searchDirs[0], "..", "Builds", "Gallelix.exe"),       // one level up
-                Path.Combine(searchDirs[0], "..", "..", "Builds", "Gallelix.exe"), // two levels up
-                Path.Combine(searchDirs[0], "..", "..", "..", "Builds", "Gallelix.exe"), // one deeper
-                Path.Combine(searchDirs[0], "Gallelix.exe"),                        // alongside launcher
-                @"C:\Gallelix\Gallelix\Builds\Gallelix.exe"                           // absolute fallback
+                Path.Combine(appDir, "GameClient", "Gallelix.exe"),               // subfolder of the app dir
+                Path.Combine(appDir, "..", "Builds", "Gallelix.exe"),             // one level up
+                Path.Combine(appDir, "..", "..", "Builds", "Gallelix.exe"),       // two levels up
+                Path.Combine(appDir, "..", "..", "..", "Builds", "Gallelix.exe"), // three levels up
+                Path.Combine(appDir, "Gallelix.exe"),                             // alongside launcher
+                @"C:\Gallelix\Gallelix\Builds\Gallelix.exe"                       // absolute fallback
             };
 
             // The array order sets the priority, and the first existing file wins. For example, a
