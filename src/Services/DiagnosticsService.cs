@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -85,7 +87,7 @@ public class DiagnosticsService
             // answer 401, which is shown as a hint to log in rather than as an outage.
             if (!string.IsNullOrEmpty(_downloadToken))
                 http.DefaultRequestHeaders.Authorization =
-                    new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _downloadToken);
+                    new AuthenticationHeaderValue("Bearer", _downloadToken);
 
             var sw = Stopwatch.StartNew();
             // ResponseHeadersRead returns once headers arrive, so the timing covers reachability
@@ -95,7 +97,7 @@ public class DiagnosticsService
 
             if (resp.IsSuccessStatusCode)
                 return new DiagnosticCheckResult(label, true, $"{sw.ElapsedMilliseconds} ms");
-            if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            if (resp.StatusCode == HttpStatusCode.Unauthorized)
                 return new DiagnosticCheckResult(label, false, "HTTP 401 — log in first to fully test");
             return new DiagnosticCheckResult(label, false, $"HTTP {(int)resp.StatusCode}");
         }
